@@ -1,0 +1,3 @@
+SELECT name
+FROM sys.tables
+ORDER BY name

@@ -1,0 +1,3 @@
+SELECT name, database_id, create_date
+FROM sys.databases
+ORDER BY name

@@ -1,0 +1,3 @@
+SELECT name, value, value_in_use, description
+FROM sys.configurations
+ORDER BY name
