@@ -33,17 +33,11 @@ namespace SQLInvestigator.Tests
         public string DataSource { get; }
 
         /// <summary>
-        /// The connection string as MainWindow builds it
+        /// The connection string of a SQL Server login, as MainWindow builds it
         /// </summary>
         public string ConnectionString(string database)
         {
-            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-            builder.DataSource = DataSource;
-            builder.InitialCatalog = database;
-            builder.IntegratedSecurity = false;
-            builder.UserID = User;
-            builder.Password = Password;
-            return builder.ConnectionString;
+            return new SqlConnectionStringBuilder { DataSource = DataSource, InitialCatalog = database, UserID = User, Password = Password }.ConnectionString;
         }
 
         public void Dispose()
