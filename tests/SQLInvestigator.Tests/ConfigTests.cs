@@ -1,5 +1,9 @@
+using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
 using Xunit;
 
 namespace SQLInvestigator.Tests
@@ -26,6 +30,21 @@ namespace SQLInvestigator.Tests
             Assert.DoesNotContain("investigator", text);
             Assert.DoesNotContain("Secret1", text);
             Assert.DoesNotContain("14330", text);
+
+            // a key that anyone knows (all zeros) must not read the password back from the file
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            byte[] stored = Convert.FromBase64String(doc.SelectSingleNode("/config/password").Attributes["value"].Value);
+            ICryptoTransform zeroKey = new AesCryptoServiceProvider { Key = new byte[32], IV = new byte[16] }.CreateDecryptor();
+            string readBack = null;
+            try
+            {
+                readBack = Encoding.Unicode.GetString(zeroKey.TransformFinalBlock(stored, 0, stored.Length));
+            }
+            catch (CryptographicException)
+            {
+            }
+            Assert.NotEqual("Secret1", readBack);
             File.Delete(path);
         }
 
@@ -44,9 +63,16 @@ namespace SQLInvestigator.Tests
         }
 
         [Fact]
-        public void NoConfigFileLoadsNothing()
+        public void NoConfigFileOrOneThatCannotBeReadLoadsNothing()
         {
             Assert.Null(DBUtilities.LoadInfo(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())));
+
+            // a config that this user's key can't read loads nothing, and is left free to be saved over on close
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "<config><dataSource value=\"33l/JYXJ62AivBkcfYmpP8mXgFweT9mPu+rOWR1G3/I=\" /></config>");
+            Assert.Null(DBUtilities.LoadInfo(path));
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            File.Delete(path);
         }
     }
 }

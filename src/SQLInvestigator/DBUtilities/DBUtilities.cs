@@ -18,23 +18,16 @@ namespace SQLInvestigator
     {
         public static string EncryptString(string inString)
         {
-            AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
-            aes.Key = new byte[32];
-            aes.IV = new byte[16];
-
+            // Protected with the Windows user's key (DPAPI): only this user can read it back
             var inBlock = UnicodeEncoding.Unicode.GetBytes(inString);
-            var encBlock = aes.CreateEncryptor().TransformFinalBlock(inBlock, 0, inBlock.Length);
+            var encBlock = ProtectedData.Protect(inBlock, null, DataProtectionScope.CurrentUser);
             return Convert.ToBase64String(encBlock);
         }
 
         public static string DecryptString(string inString)
         {
-            AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
-            aes.Key = new byte[32];
-            aes.IV = new byte[16];
-
             var inBlock = Convert.FromBase64String(inString);
-            var decBlock = aes.CreateDecryptor().TransformFinalBlock(inBlock, 0, inBlock.Length);
+            var decBlock = ProtectedData.Unprotect(inBlock, null, DataProtectionScope.CurrentUser);
             return UnicodeEncoding.Unicode.GetString(decBlock);
         }
 
@@ -111,6 +104,7 @@ namespace SQLInvestigator
                     XmlDocument xmldom = new XmlDocument();
                     xmldom.XmlResolver = null;
                     xmldom.Load(srXmlFile);
+                    srXmlFile.Close();
 
                     confInfo.DataSource = GetConfigData(xmldom, "/config/dataSource");
                     confInfo.InitialCatalog = GetConfigData(xmldom, "/config/initCatalog");
@@ -118,7 +112,6 @@ namespace SQLInvestigator
                     confInfo.UserID = GetConfigData(xmldom, "/config/userName");
                     confInfo.Password = GetConfigData(xmldom, "/config/password");
 
-                    srXmlFile.Close();
                     return confInfo;
                 }
                 catch { }
