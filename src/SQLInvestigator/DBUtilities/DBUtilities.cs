@@ -158,7 +158,6 @@ namespace SQLInvestigator
 
         public static bool DataExists(string connString, string queryString, DbParameter dbParm)
         {
-            DataTable dtTable = new DataTable();
             List<object> listParam = new List<object>(1);
             listParam.Add(dbParm);
             return RunCommand(true, connString, queryString, listParam);
