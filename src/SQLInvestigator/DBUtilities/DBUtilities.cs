@@ -124,13 +124,13 @@ namespace SQLInvestigator
         /// </summary>
         public static bool TestConnection(string datasource, string catalog, bool integSec, string username, string password)
         {
-            SqlConnectionStringBuilder csUtilix = new SqlConnectionStringBuilder();
-            csUtilix.DataSource = datasource;
-            csUtilix.InitialCatalog = catalog;
-            csUtilix.IntegratedSecurity = integSec;
-            csUtilix.UserID = username;
-            csUtilix.Password = password;
-            using (SqlConnection scTest = new SqlConnection(csUtilix.ConnectionString))
+            SqlConnectionStringBuilder csTest = new SqlConnectionStringBuilder();
+            csTest.DataSource = datasource;
+            csTest.InitialCatalog = catalog;
+            csTest.IntegratedSecurity = integSec;
+            csTest.UserID = username;
+            csTest.Password = password;
+            using (SqlConnection scTest = new SqlConnection(csTest.ConnectionString))
             {
                 using (SqlCommand scCmd = new SqlCommand("SELECT 1", scTest))
                 {
