@@ -9,7 +9,7 @@ using Xunit;
 namespace SQLInvestigator.Tests
 {
     /// <summary>
-    /// Job 2: the connection is remembered in SQLInvestigator.Config
+    /// The connection is remembered in SQLInvestigator.Config
     /// </summary>
     public class ConfigTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace SQLInvestigator.Tests
 {
     /// <summary>
-    /// Jobs 3, 5 and 6: the shipped scripts, read from the Scripts folder copied beside SQLInvestigator.exe
+    /// The shipped scripts, read from the Scripts folder copied beside SQLInvestigator.exe
     /// </summary>
     public class ScriptTests : IClassFixture<ServerFixture>
     {

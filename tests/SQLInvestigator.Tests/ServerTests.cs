@@ -7,7 +7,7 @@ using Xunit;
 namespace SQLInvestigator.Tests
 {
     /// <summary>
-    /// Jobs 3, 7 and 8, through DBUtilities against the stand-in server
+    /// The connection test, the database list, a failing script and queries with parameters, through DBUtilities against the stand-in server
     /// </summary>
     public class ServerTests : IClassFixture<ServerFixture>
     {
